@@ -221,7 +221,7 @@ namespace csNetDownloadTrial
             FileStream s;
             try
             {
-                s = new FileStream(FileName, FileMode.Create);
+                s = new FileStream(FileName, FileMode.OpenOrCreate);
             }
             catch (Exception caughtException2)
             {
@@ -248,6 +248,7 @@ namespace csNetDownloadTrial
                 }
                 try
                 {
+                    s.SetLength(0);
                     stream = resp.GetResponseStream();
                     try
                     {

@@ -141,7 +141,7 @@ namespace csNetDownloadTrial
             {
                 try
                 {
-                    UInt32 filesize = (uint)localFile.Length;
+                    Int64 filesize = localFile.Length;
                     string dd;
                     string promptname;
                     if (this.FAttachment)

@@ -388,8 +388,10 @@ namespace csNetDownloadTrial
                 string Extension;
                 Extension = Path.GetExtension(FileName);
                 rk = Registry.ClassesRoot;
-                rk2 = rk.OpenSubKey(Extension);
-                result = rk2.GetValue("Content Type").ToString();
+                using (rk2 = rk.OpenSubKey(Extension))
+                {
+                    result = rk2.GetValue("Content Type").ToString();
+                }
             }
             catch (Exception caughtException)
             {

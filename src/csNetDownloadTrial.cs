@@ -54,9 +54,7 @@ namespace csNetDownloadTrial
         {
             get
             {
-                bool result;
-                result = this.FAttachment;
-                return result;
+                return this.FAttachment;
             }
             set
             {
@@ -69,9 +67,7 @@ namespace csNetDownloadTrial
         {
             get
             {
-                string result;
-                result = this.FPromptName;
-                return result;
+                return this.FPromptName;
             }
             set
             {
@@ -84,9 +80,7 @@ namespace csNetDownloadTrial
         {
             get
             {
-                int result;
-                result = this.FTimeout;
-                return result;
+                return this.FTimeout;
             }
             set
             {
@@ -99,9 +93,7 @@ namespace csNetDownloadTrial
         {
             get
             {
-                string result;
-                result = this.FHTTPUserAgent;
-                return result;
+                return this.FHTTPUserAgent;
             }
             set
             {
@@ -114,9 +106,7 @@ namespace csNetDownloadTrial
         {
             get
             {
-                string result;
-                result = "csNetDownload Trial Version 1.0.2.0 by Cyronex. Expires 31st March 2017.";
-                return result;
+                return "csNetDownload Trial Version 1.0.2.0 by Cyronex. Expires 31st March 2017.";
             }
         }
 

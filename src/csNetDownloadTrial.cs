@@ -37,9 +37,7 @@ namespace csNetDownloadTrial
 
             public virtual object CreateInstance()
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.DownloadClass();
-                return obj2;
+                return new csNetDownloadTrial.DownloadClass();
             }
         }
 
@@ -483,23 +481,17 @@ namespace csNetDownloadTrial
 
             public virtual object CreateInstance()
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.EExpiryError();
-                return obj2;
+                return new csNetDownloadTrial.EExpiryError();
             }
 
             public virtual object CreateInstance(string message)
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.EExpiryError(message);
-                return obj2;
+                return new csNetDownloadTrial.EExpiryError(message);
             }
 
             public virtual object CreateInstance(string message, Exception innerException)
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.EExpiryError(message, innerException);
-                return obj2;
+                return new csNetDownloadTrial.EExpiryError(message, innerException);
             }
         }
 
@@ -543,23 +535,17 @@ namespace csNetDownloadTrial
 
             public virtual object CreateInstance()
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.EDownloadError();
-                return obj2;
+                return new csNetDownloadTrial.EDownloadError();
             }
 
             public virtual object CreateInstance(string message)
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.EDownloadError(message);
-                return obj2;
+                return new csNetDownloadTrial.EDownloadError(message);
             }
 
             public virtual object CreateInstance(string message, Exception innerException)
             {
-                object obj2;
-                obj2 = new csNetDownloadTrial.EDownloadError(message, innerException);
-                return obj2;
+                return new csNetDownloadTrial.EDownloadError(message, innerException);
             }
         }
 

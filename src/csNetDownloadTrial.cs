@@ -191,7 +191,7 @@ namespace csNetDownloadTrial
         /// </param>
         public void SaveFromURL(string URL, string FileName)
         {
-            uint i;
+            int i;
             BinaryReader br;
             BinaryWriter bw;
             HttpWebRequest req;
@@ -245,8 +245,8 @@ namespace csNetDownloadTrial
                         filebuf = new Byte[40960];
                         do
                         {
-                            i = (uint)br.Read(filebuf, 0, 40960);
-                            bw.Write(filebuf, 0, (int)((long)i));
+                            i = br.Read(filebuf, 0, 40960);
+                            bw.Write(filebuf, 0, i);
                         }
                         while (i != 0);
                     }
@@ -274,7 +274,7 @@ namespace csNetDownloadTrial
         /// </param>
         public void StreamFromURL(string URL)
         {
-            uint i;
+            int i;
             BinaryReader br;
             BinaryWriter bw;
             HttpWebRequest req;
@@ -318,8 +318,8 @@ namespace csNetDownloadTrial
                     filebuf = new Byte[40960];
                     do
                     {
-                        i = (uint)br.Read(filebuf, 0, 40960);
-                        bw.Write(filebuf, 0, (int)((long)i));
+                        i = br.Read(filebuf, 0, 40960);
+                        bw.Write(filebuf, 0, i);
                     }
                     while (i != 0);
                     filesize = (uint)ms.Length;

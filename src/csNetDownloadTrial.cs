@@ -1,5 +1,3 @@
-using System;
-
 namespace csNetDownloadTrial
 {
     using Microsoft.Win32;

@@ -209,9 +209,9 @@ namespace csNetDownloadTrial
             {
                 s = new FileStream(FileName, FileMode.OpenOrCreate);
             }
-            catch (Exception caughtException2)
+            catch (Exception caughtException)
             {
-                wrappedException = ((caughtException2 is RuntimeWrappedException) ? ((RuntimeWrappedException)caughtException2).WrappedException : caughtException2);
+                wrappedException = ((caughtException is RuntimeWrappedException) ? ((RuntimeWrappedException)caughtException).WrappedException : caughtException);
                 Borland.Delphi.Units.System.ExceptObject = wrappedException;
                 wrappedException = new EDownloadError("Error creating the file.");
                 throw wrappedException as Exception;
